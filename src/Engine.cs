@@ -300,7 +300,7 @@ namespace IxdeVio
                 {
                     string outPart = Under(Partial, part.Name);
                     string tmp = outPart + ".dl.tmp";
-                    long rb = File.Exists(Lp(tmp)) ? new FileInfo(Lp(tmp)).Length : 0;
+                    long rb = Resume && File.Exists(Lp(tmp)) ? new FileInfo(Lp(tmp)).Length : 0;
                     DateTime t1 = DateTime.UtcNow;
                     long bd = baseDone;
                     long wire = Fetch(UrlFor(Cfg.BaseUrl, part.Name), tmp, part.Size, part.Md5, Resume,
