@@ -65,8 +65,8 @@ namespace IxdeVio.Tests
             return JsonMini.AsObj(JsonMini.Parse(File.ReadAllText(path)));
         }
 
-        // 一直處理視窗訊息直到 done() 成立；期間跳出的對話框記下標題後關掉
-        public static void Pump(Func<bool> done, List<string> dialogs)
+        // 執行 start，再一直處理視窗訊息直到 done() 成立；期間跳出的對話框記下標題後關掉
+        public static void Pump(Action start, Func<bool> done, List<string> dialogs)
         {
             System.Windows.Forms.Timer t = new System.Windows.Forms.Timer();
             t.Interval = 100;
@@ -77,6 +77,7 @@ namespace IxdeVio.Tests
                 foreach (Form f in open) { dialogs.Add(f.Text); f.Close(); }
             };
             t.Start();
+            start(); // 對話框可能在 start 裡就跳出
             DateTime until = DateTime.UtcNow.AddSeconds(60);
             while (!done() && DateTime.UtcNow < until) { Application.DoEvents(); Thread.Sleep(20); }
             t.Stop();

@@ -18,11 +18,11 @@ namespace IxdeVio.Tests
             return f;
         }
 
-        static List<string> Click(MainForm f, string button, System.Func<bool> done)
+        // 按下按鈕，處理訊息直到 done()；回傳期間跳出的對話框標題
+        static List<string> Click(MainForm f, string button, System.Func<List<string>, bool> done)
         {
             List<string> dialogs = new List<string>();
-            Util.Find<Button>(f, button).PerformClick();
-            Util.Pump(done, dialogs);
+            Util.Pump(() => Util.Find<Button>(f, button).PerformClick(), () => done(dialogs), dialogs);
             return dialogs;
         }
 
@@ -33,7 +33,7 @@ namespace IxdeVio.Tests
             using (MainForm f = Open(s, Util.TempDir()))
             {
                 Assert.Equal("夢之海盜王online啟動器", f.Text);
-                Util.Pump(() => Util.Find<Label>(f, "伺服器維護公告") != null
+                Util.Pump(delegate { }, () => Util.Find<Label>(f, "伺服器維護公告") != null
                     && Util.Find<Label>(f, "公告: 伺服器維護公告 (a-001)") != null, new List<string>());
             }
         }
@@ -44,9 +44,8 @@ namespace IxdeVio.Tests
             using (Server s = new Server(""))
             using (MainForm f = Open(s, Path.Combine(Util.TempDir(), "game")))
             {
-                List<string> dialogs = Click(f, "安裝/更新", () => Util.Find<Label>(f, "版本：1.0") != null);
-                Util.Pump(() => dialogs.Count > 0, dialogs);
-                Assert.Equal("安裝/更新", dialogs[0]);
+                Assert.Equal("安裝/更新", Click(f, "安裝/更新", d => d.Count > 0)[0]);
+                Assert.NotNull(Util.Find<Label>(f, "版本：1.0"));
             }
         }
 
@@ -60,10 +59,7 @@ namespace IxdeVio.Tests
                 File.WriteAllText(map, "broken");
                 using (MainForm f = Open(s, inst))
                 {
-                    List<string> dialogs = new List<string>();
-                    Util.Find<Button>(f, "修復").PerformClick();
-                    Util.Pump(() => dialogs.Count > 0, dialogs);
-                    Assert.Equal("修復", dialogs[0]);
+                    Assert.Equal("修復", Click(f, "修復", d => d.Count > 0)[0]);
                     Assert.Equal(File.ReadAllText(Path.Combine(s.Root, "data", "地圖", "海港.map")), File.ReadAllText(map));
                 }
             }
@@ -75,11 +71,13 @@ namespace IxdeVio.Tests
             using (Server s = new Server(""))
             {
                 string inst = Util.TempDir();
-                Assert.Equal(0, Util.Cli(Util.TempDir(), "install", "--base", s.BaseUrl, "--install", inst).Code);
                 using (MainForm f = Open(s, inst))
                 {
-                    List<string> dialogs = Click(f, "進入遊戲", () => File.Exists(Path.Combine(inst, "game.log")));
-                    Assert.Empty(dialogs);
+                    // 還沒安裝：警告對話框
+                    Assert.Equal("進入遊戲", Click(f, "進入遊戲", d => d.Count > 0)[0]);
+
+                    Assert.Equal(0, Util.Cli(Util.TempDir(), "install", "--base", s.BaseUrl, "--install", inst).Code);
+                    Assert.Empty(Click(f, "進入遊戲", d => File.Exists(Path.Combine(inst, "game.log"))));
                     Assert.Contains("started in " + inst, File.ReadAllText(Path.Combine(inst, "game.log")));
                     Assert.Equal("1024", WinSize.ReadIni(inst, "scrWidth"));
                 }
