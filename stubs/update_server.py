@@ -64,9 +64,8 @@ class Handler(BaseHTTPRequestHandler):
         if path == "announcement.json":
             with open(self.opt.announcement, "rb") as f:
                 return self.send(f.read())
-        blobs = site(self.opt)[2]
-        if path in blobs:
-            return self.send(blobs[path], ranged=True)
+        if path in ["part%d.zip" % i for i in range(max(1, self.opt.parts))]:
+            return self.send(site(self.opt)[2][path], ranged=True)
         root = os.path.realpath(self.opt.root)
         full = os.path.realpath(os.path.join(root, path))
         if full.startswith(root + os.sep) and os.path.isfile(full):
