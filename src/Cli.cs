@@ -352,14 +352,14 @@ namespace IxdeVio
                 if (!File.Exists(ini)) File.WriteAllText(ini, IniTemplate, Encoding.ASCII);
                 // fullScreen is always forced to 0 so the chosen window size takes effect as a
                 // window.
-                WritePrivateProfileStringA("video", "fullScreen", "0", ini);
-                WritePrivateProfileStringA("video", "scrWidth", s[1], ini);
-                WritePrivateProfileStringA("video", "scrHeight", s[2], ini);
+                bool ok = WritePrivateProfileStringA("video", "fullScreen", "0", ini);
+                ok &= WritePrivateProfileStringA("video", "scrWidth", s[1], ini);
+                ok &= WritePrivateProfileStringA("video", "scrHeight", s[2], ini);
                 // pixel1024 is set to "1" for widths of 1000 and above, so 1024x768 gives "1" and
                 // 800x600 gives "0".
-                WritePrivateProfileStringA("video", "pixel1024",
+                ok &= WritePrivateProfileStringA("video", "pixel1024",
                     int.Parse(s[1], CultureInfo.InvariantCulture) >= 1000 ? "1" : "0", ini);
-                return null;
+                return ok ? null : "system.ini 寫入失敗: " + ini;
             }
             catch (Exception e) { return e.Message; }
         }

@@ -146,14 +146,14 @@ namespace IxdeVio
                 {
                     HttpWebRequest req = (HttpWebRequest)WebRequest.Create(url);
                     req.UserAgent = UA; req.Timeout = 60000; req.ReadWriteTimeout = 600000;
-                    if (have > 0) req.AddRange(have);
+                    if (have + wire > 0) req.AddRange(have + wire);
                     resp = (HttpWebResponse)req.GetResponse();
                     FileMode mode;
-                    if (have > 0 && resp.StatusCode == HttpStatusCode.OK)
+                    if (have + wire > 0 && resp.StatusCode == HttpStatusCode.OK)
                     { // server ignored Range
                         have = 0; wire = 0; md5c = MD5.Create(); mode = FileMode.Create;
                     }
-                    else if (have > 0 && resp.StatusCode == HttpStatusCode.PartialContent) mode = FileMode.Append;
+                    else if (have + wire > 0 && resp.StatusCode == HttpStatusCode.PartialContent) mode = FileMode.Append;
                     else mode = FileMode.Create;
                     src = resp.GetResponseStream();
                     fs = new FileStream(Lp(tmp), mode, FileAccess.Write, FileShare.None);
@@ -171,7 +171,7 @@ namespace IxdeVio
                 catch (WebException e)
                 {
                     HttpWebResponse er = e.Response as HttpWebResponse;
-                    bool rangeBad = (er != null && er.StatusCode == HttpStatusCode.RequestedRangeNotSatisfiable && have > 0);
+                    bool rangeBad = (er != null && er.StatusCode == HttpStatusCode.RequestedRangeNotSatisfiable && have + wire > 0);
                     if (rangeBad)
                     {
                         if (File.Exists(Lp(tmp))) File.Delete(Lp(tmp));
@@ -331,8 +331,8 @@ namespace IxdeVio
                                 byte[] buf = new byte[Chunk]; int n; long total = 0;
                                 while ((n = src.Read(buf, 0, buf.Length)) > 0) { fs.Write(buf, 0, n); md5c.TransformBlock(buf, 0, n, null, 0); total += n; }
                                 md5c.TransformFinalBlock(buf, 0, 0);
-                                if (total != mf.S) { res.Errors.Add(name + ": 解出 " + total + " bytes, manifest 說 " + mf.S); File.Delete(Lp(stage)); continue; }
-                                if (Hex(md5c.Hash) != mf.H) { res.Errors.Add(name + ": 解出 md5 " + Hex(md5c.Hash) + " != manifest " + mf.H); File.Delete(Lp(stage)); continue; }
+                                if (total != mf.S) { res.Errors.Add(name + ": 解出 " + total + " bytes, manifest 說 " + mf.S); fs.Close(); File.Delete(Lp(stage)); continue; }
+                                if (Hex(md5c.Hash) != mf.H) { res.Errors.Add(name + ": 解出 md5 " + Hex(md5c.Hash) + " != manifest " + mf.H); fs.Close(); File.Delete(Lp(stage)); continue; }
                             }
                             AtomicPut(stage, dest);
                             res.Extracted++;

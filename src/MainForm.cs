@@ -70,13 +70,13 @@ namespace IxdeVio
 
         static Font PickFont(float size, FontStyle style)
         {
-            // The first installed family that matches the preference order wins; with none
+            // The first family in the preference order that is installed wins; with none
             // installed, the system default font is used.
             string[] pref = { "Microsoft JhengHei", "PMingLiU", "SimSun", "Segoe UI" };
             using (var col = new System.Drawing.Text.InstalledFontCollection())
             {
-                foreach (FontFamily f in col.Families)
-                    foreach (string p in pref)
+                foreach (string p in pref)
+                    foreach (FontFamily f in col.Families)
                         if (f.Name == p) return new Font(f.Name, size, style);
             }
             return new Font(SystemFonts.DefaultFont.Name, size, style);
@@ -94,7 +94,8 @@ namespace IxdeVio
                 try
                 {
                     using (FileStream fs = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read))
-                        return Image.FromStream(fs);
+                    using (Image im = Image.FromStream(fs))
+                        return new Bitmap(im); // 複製一份，串流關閉後圖仍可用
                 }
                 catch (Exception ex)
                 {

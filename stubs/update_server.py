@@ -8,10 +8,12 @@ the folder as it is on disk at each request:
   /part0.zip ...      the files zipped and split across --parts N parts
   /announcement.json  from --announcement (default stubs/announcement.json)
   /<path>             each game file, URL-escaped; Range "bytes=N-" gives 206, past the end 416
+With --drop N the first answer for each part or file stops after N bytes and the connection
+closes, as a dropped connection does.
 
   python3 stubs/update_server.py --root stubs/game --port 8765
 """
-import argparse, hashlib, io, json, os, urllib.parse, zipfile
+import argparse, hashlib, io, json, os, socket, struct, time, urllib.parse, zipfile
 from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
 
 HERE = os.path.dirname(os.path.abspath(__file__))
@@ -54,6 +56,7 @@ def site(opt):
 
 class Handler(BaseHTTPRequestHandler):
     opt = None
+    dropped = set()
 
     def do_GET(self):
         path = urllib.parse.unquote(urllib.parse.urlsplit(self.path).path).lstrip("/")
@@ -90,6 +93,14 @@ class Handler(BaseHTTPRequestHandler):
             self.send_response(200)
         self.send_header("Content-Length", str(len(data) - start))
         self.end_headers()
+        if ranged and self.opt.drop and self.path not in self.dropped:
+            self.dropped.add(self.path)
+            self.wfile.write(data[start:start + self.opt.drop])
+            self.wfile.flush()
+            time.sleep(0.3)  # 讓對方先讀到這段，再以 RST 斷線
+            self.connection.setsockopt(socket.SOL_SOCKET, socket.SO_LINGER, struct.pack("ii", 1, 0))
+            self.connection.close()
+            return
         self.wfile.write(data[start:])
 
 
@@ -101,6 +112,7 @@ def main():
     ap.add_argument("--parts", type=int, default=2)
     ap.add_argument("--delete", action="append", default=[], help="a path for delete[] (repeatable)")
     ap.add_argument("--no-part-md5", action="store_true", help="leave md5 out of the manifest's parts")
+    ap.add_argument("--drop", type=int, default=0, help="cut each part's or file's first answer after N bytes")
     ap.add_argument("--announcement", default=os.path.join(HERE, "announcement.json"))
     Handler.opt = ap.parse_args()
     server = ThreadingHTTPServer(("127.0.0.1", Handler.opt.port), Handler)

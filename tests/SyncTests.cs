@@ -104,6 +104,13 @@ namespace IxdeVio.Tests
                 Assert.Equal((double)total, Report(inst)["wire"]);
                 SameAsServer(s, inst);
             }
+            // 連線在半途斷掉：重試從已寫入的位元組接著抓
+            using (Server s = new Server("--drop 100"))
+            {
+                string inst = Util.TempDir();
+                Assert.Equal(0, Sync(s, inst, "install").Code);
+                SameAsServer(s, inst);
+            }
         }
 
         [Fact]

@@ -77,8 +77,9 @@ namespace IxdeVio.Tests
                     Assert.Equal("進入遊戲", Click(f, "進入遊戲", d => d.Count > 0)[0]);
 
                     Assert.Equal(0, Util.Cli(Util.TempDir(), "install", "--base", s.BaseUrl, "--install", inst).Code);
-                    Assert.Empty(Click(f, "進入遊戲", d => File.Exists(Path.Combine(inst, "game.log"))));
-                    Assert.Contains("started in " + inst, File.ReadAllText(Path.Combine(inst, "game.log")));
+                    string log = Path.Combine(inst, "game.log");
+                    Assert.Empty(Click(f, "進入遊戲", d => File.Exists(log) && new FileInfo(log).Length > 0));
+                    Assert.Contains("started in " + inst, File.ReadAllText(log));
                     Assert.Equal("1024", WinSize.ReadIni(inst, "scrWidth"));
                 }
             }
