@@ -8,18 +8,10 @@ namespace IxdeVio.Tests
     // 視窗大小：桌面是 README 指令的 Xvfb 1280x1024
     public class SizeTests
     {
-        static string Exe(string installDir, string windowSize, string baseUrl)
-        {
-            string exe = Util.TempDir();
-            File.WriteAllText(Path.Combine(exe, "launcher.json"), JsonMini.Write(new Dictionary<string, object> {
-                { "baseUrl", baseUrl }, { "installDir", installDir }, { "windowSize", windowSize } }));
-            return exe;
-        }
-
         [Fact]
         public void SetSizeWritesIniAndSavesLabel()
         {
-            string inst = Util.TempDir(), exe = Exe(inst, "", "");
+            string inst = Util.TempDir(), exe = Util.Exe(inst, "", "");
             Assert.Equal(0, Util.Cli(exe, "setsize", "1152x864 (4:3)").Code);
             Assert.Equal("1152", WinSize.ReadIni(inst, "scrWidth"));
             Assert.Equal("1", WinSize.ReadIni(inst, "pixel1024"));
@@ -36,7 +28,7 @@ namespace IxdeVio.Tests
         [Fact]
         public void SetSizeErrorsLeaveConfigAlone()
         {
-            string exe = Exe(Path.Combine(Util.TempDir(), "none"), "", ""), cfg = Path.Combine(exe, "launcher.json");
+            string exe = Util.Exe(Path.Combine(Util.TempDir(), "none"), "", ""), cfg = Path.Combine(exe, "launcher.json");
             string before = File.ReadAllText(cfg);
             Assert.Equal(2, Util.Cli(exe, "setsize", "999x9").Code);
             Assert.Equal(3, Util.Cli(exe, "setsize", "1024x768").Code);  // 沒有安裝目錄
@@ -46,7 +38,7 @@ namespace IxdeVio.Tests
         [Fact]
         public void GetSizeHealsSizeAndBaseUrlOnce()
         {
-            string exe = Exe(Util.TempDir(), "1920x1080 (16:9)", " 127.0.0.1:9/up");
+            string exe = Util.Exe(Util.TempDir(), "1920x1080 (16:9)", " 127.0.0.1:9/up");
             Dictionary<string, object> o = JsonMini.AsObj(JsonMini.Parse(Util.Cli(exe, "getsize").Out));
             Assert.Equal("1280x1024", o["desktop"]);
             Assert.Equal("1024x768 (4:3)", o["effective"]);
@@ -65,7 +57,7 @@ namespace IxdeVio.Tests
         [Fact]
         public void WindowDropDownWritesIniAndConfig()
         {
-            string inst = Util.TempDir(), exe = Exe(inst, "1920x1080 (16:9)", "");
+            string inst = Util.TempDir(), exe = Util.Exe(inst, "1920x1080 (16:9)", "");
             using (MainForm f = new MainForm(exe))
             {
                 // 存的大小已不再提供：換成預設並存檔

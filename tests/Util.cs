@@ -38,6 +38,15 @@ namespace IxdeVio.Tests
                 File.Copy(f, to + f.Substring(from.Length), true);
         }
 
+        // 放好 launcher.json 的啟動器目錄
+        public static string Exe(string installDir, string windowSize, string baseUrl)
+        {
+            string exe = TempDir();
+            File.WriteAllText(Path.Combine(exe, "launcher.json"), JsonMini.Write(new Dictionary<string, object> {
+                { "baseUrl", baseUrl }, { "installDir", installDir }, { "windowSize", windowSize } }));
+            return exe;
+        }
+
         public sealed class Run
         {
             public int Code;

@@ -10,10 +10,7 @@ namespace IxdeVio.Tests
     {
         static MainForm Open(Server s, string inst)
         {
-            string exe = Util.TempDir();
-            File.WriteAllText(Path.Combine(exe, "launcher.json"), JsonMini.Write(new Dictionary<string, object> {
-                { "baseUrl", s.BaseUrl }, { "installDir", inst } }));
-            MainForm f = new MainForm(exe);
+            MainForm f = new MainForm(Util.Exe(inst, "", s.BaseUrl));
             f.Show();
             return f;
         }
