@@ -5,8 +5,6 @@ using System.Net;
 using System.Threading;
 using System.Collections.Generic;
 using System.Security.Cryptography;
-using System.Windows.Forms;
-using System.Drawing;
 
 namespace IxdeVio
 {
