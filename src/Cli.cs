@@ -82,10 +82,10 @@ namespace IxdeVio
                 // launcher.json is saved only after the ini write succeeds, so a failed Apply
                 // leaves the saved label unchanged.
                 cfg.WindowSize = s[0]; cfg.Save(cfgPath);
-                var rs = new System.Collections.Generic.Dictionary<string, object>();
+                var rs = new Dictionary<string, object>();
                 // Uses 1d so the JSON writer sees a number, matching the getsize output.
                 rs["ok"] = 1d; rs["label"] = s[0];
-                rs["ini"] = System.IO.Path.Combine(System.IO.Path.Combine(cfg.InstallDir, "user"), "system.ini");
+                rs["ini"] = Path.Combine(Path.Combine(cfg.InstallDir, "user"), "system.ini");
                 rs["fullScreen"] = WinSize.ReadIni(cfg.InstallDir, "fullScreen");
                 rs["scrWidth"] = WinSize.ReadIni(cfg.InstallDir, "scrWidth");
                 rs["scrHeight"] = WinSize.ReadIni(cfg.InstallDir, "scrHeight");
@@ -113,21 +113,21 @@ namespace IxdeVio
                 bool rewrite = cfg.Dirty || healed;     // 兩個值都治癒也只寫一次
                 if (rewrite) cfg.Save(cfgPath);
                 // 實際落盤的 launcher.json
-                var onDisk = new System.Collections.Generic.Dictionary<string, object>();
+                var onDisk = new Dictionary<string, object>();
                 try
                 {
                     // Reads the file back after the optional save so the report shows what is
                     // actually on disk, not the in-memory values; a missing file or a parse
                     // failure leaves this object empty.
-                    if (System.IO.File.Exists(cfgPath))
+                    if (File.Exists(cfgPath))
                     {
                         var d = JsonMini.AsObj(JsonMini.Parse(
-                            System.IO.File.ReadAllText(cfgPath, System.Text.Encoding.UTF8)));
+                            File.ReadAllText(cfgPath, Encoding.UTF8)));
                         if (d != null) { onDisk["baseUrl"] = JsonMini.Str(d, "baseUrl", ""); onDisk["installDir"] = JsonMini.Str(d, "installDir", ""); onDisk["windowSize"] = JsonMini.Str(d, "windowSize", ""); }
                     }
                 }
                 catch (Exception) { }
-                var o = new System.Collections.Generic.Dictionary<string, object>();
+                var o = new Dictionary<string, object>();
                 o["ok"] = 1d;
                 o["desktop"] = wa.Width + "x" + wa.Height;
                 o["saved"] = savedNow; o["effective"] = effective;
@@ -301,7 +301,7 @@ namespace IxdeVio
         }
 
         // 全域清單中放得進工作區的項目，順序同 All。
-        public static List<string[]> ForDesktop(System.Drawing.Size wa)
+        public static List<string[]> ForDesktop(Size wa)
         {
             List<string[]> fit = new List<string[]>();
             foreach (string[] s in All)
@@ -318,11 +318,11 @@ namespace IxdeVio
         }
 
         // 讀主螢幕工作區；讀不到時當作 1024x768。
-        public static System.Drawing.Size WorkArea()
+        public static Size WorkArea()
         {
             // Falls back to 1024x768 when the primary screen cannot be read.
             try { return Screen.PrimaryScreen.WorkingArea.Size; }
-            catch (Exception) { return new System.Drawing.Size(1024, 768); }
+            catch (Exception) { return new Size(1024, 768); }
         }
 
         /// <summary>
