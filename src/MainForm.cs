@@ -51,11 +51,10 @@ namespace IxdeVio
         {
             this.exeDir = exeDir;
             this.cfgPath = Path.Combine(exeDir, "launcher.json");
-            string p = cfgPath;
-            cfg = Cfg.Load(p, Path.Combine(exeDir, "client"));
+            cfg = Cfg.Load(cfgPath, Path.Combine(exeDir, "client"));
             // A first run writes out the defaults so the file exists for hand editing; a failed
             // write is ignored and the defaults are simply used in memory.
-            if (!File.Exists(p)) { try { cfg.Save(p); } catch (Exception) { } }
+            if (!File.Exists(cfgPath)) { try { cfg.Save(cfgPath); } catch (Exception) { } }
             log = new Log(Path.Combine(exeDir, "launcher.log"));
             engine = new Engine(cfg, log);
             // Hooks are attached before BuildUi, so log lines written while the UI is built are
@@ -65,7 +64,7 @@ namespace IxdeVio
             BuildUi();
             // FillSizes may replace a saved size that no longer fits and mark the config dirty;
             // this persists that change once the UI is built.
-            cfg.SaveIfDirty(p);
+            cfg.SaveIfDirty(cfgPath);
         }
 
         static Font PickFont(float size, FontStyle style)
@@ -230,7 +229,7 @@ namespace IxdeVio
             bgBox.BringToFront(); // 最後停靠，填滿上下面版之間的區域
 
             // 公告欄：左側浮動面板
-            int annH = clientH - 48 - 78;
+            int annH = clientH - top.Height - bottom.Height;
             int annW = 430; int annX = 12;
             annPanel = new Panel();
             annPanel.BackColor = PanelLighter;
@@ -401,16 +400,13 @@ namespace IxdeVio
                     title = "無法取得公告"; body = ex.Message;
                     log.Say("WARN 公告讀取失敗: " + ex.Message);
                 }
-                // Copies are made so the UI-thread delegate captures values that are definitely
-                // assigned.
-                string fTitle = title, fBody = body;
                 try
                 {
                     BeginInvoke((MethodInvoker)delegate
                     {
-                        annTitle.Text = fTitle;
+                        annTitle.Text = title;
                         // 設定內容後捲回開頭
-                        annBody.Text = fBody;
+                        annBody.Text = body;
                         annBody.SelectionStart = 0;
                         annBody.ScrollToCaret();
                     });
