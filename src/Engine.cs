@@ -223,12 +223,12 @@ namespace IxdeVio
             size = -1; md5 = null;
             string p;
             FileInfo fi;
-            try { p = Under(Target, f.P); fi = new FileInfo(Lp(p)); if (!fi.Exists) return "missing"; }
+            try { p = Under(Target, f.Path); fi = new FileInfo(Lp(p)); if (!fi.Exists) return "missing"; }
             catch { return "unreadable"; }
             size = fi.Length;
-            if (size != f.S) return "wrongsize";
+            if (size != f.Size) return "wrongsize";
             try { md5 = Md5File(p); } catch { return "unreadable"; }
-            if (md5 != f.H) return "corrupt";
+            if (md5 != f.Md5) return "corrupt";
             return "ok";
         }
 
@@ -254,7 +254,7 @@ namespace IxdeVio
 
             // what still needs fetching: missing or md5-mismatched relative to manifest
             Dictionary<string, MFile> byPath = new Dictionary<string, MFile>();
-            foreach (MFile f in man.Files) byPath[f.P] = f;
+            foreach (MFile f in man.Files) byPath[f.Path] = f;
             List<MFile> todo = new List<MFile>();
             foreach (MFile f in man.Files)
             {
@@ -269,7 +269,7 @@ namespace IxdeVio
             Log.Say("模式: " + res.Mode + (wantParts ? " (首次安裝用 part 壓縮包)" : " (比對 md5 只抓異動檔案)"));
 
             Dictionary<string, MFile> todoByPath = new Dictionary<string, MFile>();
-            foreach (MFile f in todo) todoByPath[f.P] = f;
+            foreach (MFile f in todo) todoByPath[f.Path] = f;
 
             if (wantParts)
             {
@@ -286,11 +286,11 @@ namespace IxdeVio
                     {
                         Dictionary<string, object> po = JsonMini.AsObj(o);
                         MPart mp = new MPart();
-                        mp.I = JsonMini.Int(po, "i", 0); mp.Name = JsonMini.Str(po, "name", "");
+                        mp.Index = JsonMini.Int(po, "i", 0); mp.Name = JsonMini.Str(po, "name", "");
                         mp.Size = JsonMini.Num(po, "size", -1); mp.Md5 = JsonMini.Str(po, "md5", "");
                         parts.Add(mp);
                     }
-                    parts.Sort(delegate (MPart a, MPart b) { return a.I.CompareTo(b.I); });
+                    parts.Sort(delegate (MPart a, MPart b) { return a.Index.CompareTo(b.Index); });
                 }
                 foreach (MPart mp in parts) totalBytes += Math.Max(0, mp.Size);
                 long baseDone = 0;
@@ -318,7 +318,7 @@ namespace IxdeVio
                             MFile mf;
                             if (!byPath.TryGetValue(name, out mf)) { Log.Say("WARN 未預期的 zip 成員 " + part.Name + "!" + name); continue; }
                             if (!todoByPath.ContainsKey(name)) continue; // already correct
-                            if (mf.B != -1 && mf.B != part.I) res.Errors.Add(name + ": manifest 說 part " + mf.B + " 但在 " + part.Name);
+                            if (mf.Part != -1 && mf.Part != part.Index) res.Errors.Add(name + ": manifest 說 part " + mf.Part + " 但在 " + part.Name);
                             string dest = Under(Target, name);
                             string stage = Under(Partial, name) + ".ex.tmp";
                             Directory.CreateDirectory(Lp(Path.GetDirectoryName(stage)));
@@ -329,8 +329,8 @@ namespace IxdeVio
                                 byte[] buf = new byte[Chunk]; int n; long total = 0;
                                 while ((n = src.Read(buf, 0, buf.Length)) > 0) { fs.Write(buf, 0, n); md5c.TransformBlock(buf, 0, n, null, 0); total += n; }
                                 md5c.TransformFinalBlock(buf, 0, 0);
-                                if (total != mf.S) { res.Errors.Add(name + ": 解出 " + total + " bytes, manifest 說 " + mf.S); fs.Close(); File.Delete(Lp(stage)); continue; }
-                                if (Hex(md5c.Hash) != mf.H) { res.Errors.Add(name + ": 解出 md5 " + Hex(md5c.Hash) + " != manifest " + mf.H); fs.Close(); File.Delete(Lp(stage)); continue; }
+                                if (total != mf.Size) { res.Errors.Add(name + ": 解出 " + total + " bytes, manifest 說 " + mf.Size); fs.Close(); File.Delete(Lp(stage)); continue; }
+                                if (Hex(md5c.Hash) != mf.Md5) { res.Errors.Add(name + ": 解出 md5 " + Hex(md5c.Hash) + " != manifest " + mf.Md5); fs.Close(); File.Delete(Lp(stage)); continue; }
                             }
                             AtomicPut(stage, dest);
                             res.Extracted++;
@@ -343,30 +343,30 @@ namespace IxdeVio
             else
             {
                 long totalBytes = 0;
-                foreach (MFile f in todo) totalBytes += f.S;
+                foreach (MFile f in todo) totalBytes += f.Size;
                 long baseDone = 0;
                 int n0 = 0;
                 foreach (MFile f in todo)
                 {
                     n0++;
                     long bd = baseDone;
-                    Log.Say("[" + n0 + "/" + todo.Count + "] 下載 " + f.P + " (" + f.S + " bytes)");
+                    Log.Say("[" + n0 + "/" + todo.Count + "] 下載 " + f.Path + " (" + f.Size + " bytes)");
                     try
                     {
-                        string tmp = Under(Partial, f.P) + ".dl.tmp";
-                        string dest = Under(Target, f.P);
+                        string tmp = Under(Partial, f.Path) + ".dl.tmp";
+                        string dest = Under(Target, f.Path);
                         long rb = Resume && File.Exists(Lp(tmp)) ? new FileInfo(Lp(tmp)).Length : 0;
-                        long wire = Fetch(UrlFor(Cfg.BaseUrl, f.P), tmp, f.S, f.H, Resume,
-                            delegate (long got, long tot) { Report(bd + got, totalBytes, "下載 " + f.P); });
+                        long wire = Fetch(UrlFor(Cfg.BaseUrl, f.Path), tmp, f.Size, f.Md5, Resume,
+                            delegate (long got, long tot) { Report(bd + got, totalBytes, "下載 " + f.Path); });
                         AtomicPut(tmp, dest);
                         res.Downloaded++; res.Wire += wire; if (rb > 0) res.Resumed += rb;
                     }
                     catch (Exception e)
                     {
-                        res.Errors.Add(f.P + ": " + e.Message);
-                        Log.Say("ERROR " + f.P + ": " + e.Message);
+                        res.Errors.Add(f.Path + ": " + e.Message);
+                        Log.Say("ERROR " + f.Path + ": " + e.Message);
                     }
-                    baseDone += f.S;
+                    baseDone += f.Size;
                 }
             }
 
@@ -411,31 +411,31 @@ namespace IxdeVio
             List<MFile> needFix = new List<MFile>();
             Dictionary<string, bool> bad = new Dictionary<string, bool>();
             foreach (string p in v1.BadFiles) bad[p] = true;
-            foreach (MFile f in man.Files) if (bad.ContainsKey(f.P)) needFix.Add(f);
+            foreach (MFile f in man.Files) if (bad.ContainsKey(f.Path)) needFix.Add(f);
 
-            long totalBytes = 0; foreach (MFile f in needFix) totalBytes += f.S;
+            long totalBytes = 0; foreach (MFile f in needFix) totalBytes += f.Size;
             long baseDone = 0; int n0 = 0;
             foreach (MFile f in needFix)
             {
                 n0++;
                 long bd = baseDone;
-                Log.Say("[" + n0 + "/" + needFix.Count + "] 重新下載 " + f.P);
+                Log.Say("[" + n0 + "/" + needFix.Count + "] 重新下載 " + f.Path);
                 try
                 {
-                    string tmp = Under(Partial, f.P) + ".dl.tmp";
-                    string dest = Under(Target, f.P);
+                    string tmp = Under(Partial, f.Path) + ".dl.tmp";
+                    string dest = Under(Target, f.Path);
                     if (File.Exists(Lp(tmp))) File.Delete(Lp(tmp)); // stale partial from the bad copy
-                    long wire = Fetch(UrlFor(Cfg.BaseUrl, f.P), tmp, f.S, f.H, false,
-                        delegate (long got, long tot) { Report(bd + got, totalBytes, "修復 " + f.P); });
+                    long wire = Fetch(UrlFor(Cfg.BaseUrl, f.Path), tmp, f.Size, f.Md5, false,
+                        delegate (long got, long tot) { Report(bd + got, totalBytes, "修復 " + f.Path); });
                     AtomicPut(tmp, dest);
                     res.Downloaded++; res.Wire += wire;
                 }
                 catch (Exception e)
                 {
-                    res.Errors.Add(f.P + ": " + e.Message);
-                    Log.Say("ERROR " + f.P + ": " + e.Message);
+                    res.Errors.Add(f.Path + ": " + e.Message);
+                    Log.Say("ERROR " + f.Path + ": " + e.Message);
                 }
-                baseDone += f.S;
+                baseDone += f.Size;
             }
 
             Log.Say("修復: 第二遍驗證");
@@ -472,7 +472,7 @@ namespace IxdeVio
                 string st = LocalState(f, out z, out m);
                 int c;
                 if (v.ByState.TryGetValue(st, out c)) v.ByState[st] = c + 1; else v.ByState[st] = 1;
-                if (st == "ok") v.Ok++; else { v.Bad++; v.Problems.Add(f.P); v.BadFiles.Add(f.P); }
+                if (st == "ok") v.Ok++; else { v.Bad++; v.Problems.Add(f.Path); v.BadFiles.Add(f.Path); }
                 if (i % 50 == 0) Report(i, man.Files.Count, "驗證檔案 " + i + "/" + man.Files.Count);
             }
             v.Problems.Sort(StringComparer.Ordinal);

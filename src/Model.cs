@@ -10,7 +10,7 @@ namespace IxdeVio
         public List<MFile> Files = new List<MFile>();
         public List<string> Dirs = new List<string>();
         public List<string> Delete = new List<string>();
-        public List<MPart> Parts = new List<MPart>(); // 依 I 排序
+        public List<MPart> Parts = new List<MPart>(); // 依 Index 排序
         public long TotalSize;
         public bool HasLauncher;
         public string LauncherPath = "";
@@ -25,21 +25,21 @@ namespace IxdeVio
             foreach (Dictionary<string, object> f in Objs(o, "files"))
             {
                 MFile mf = new MFile();
-                mf.P = JsonMini.Str(f, "p", ""); mf.S = JsonMini.Num(f, "s", 0);
-                mf.H = JsonMini.Str(f, "h", ""); mf.B = JsonMini.Int(f, "b", -1);
+                mf.Path = JsonMini.Str(f, "p", ""); mf.Size = JsonMini.Num(f, "s", 0);
+                mf.Md5 = JsonMini.Str(f, "h", ""); mf.Part = JsonMini.Int(f, "b", -1);
                 m.Files.Add(mf);
-                m.TotalSize += mf.S;
+                m.TotalSize += mf.Size;
             }
             m.Dirs = Strs(o, "dirs");
             m.Delete = Strs(o, "delete");
             foreach (Dictionary<string, object> p in Objs(o, "parts"))
             {
                 MPart mp = new MPart();
-                mp.I = JsonMini.Int(p, "i", 0); mp.Name = JsonMini.Str(p, "name", "");
+                mp.Index = JsonMini.Int(p, "i", 0); mp.Name = JsonMini.Str(p, "name", "");
                 mp.Size = JsonMini.Num(p, "size", -1); mp.Md5 = JsonMini.Str(p, "md5", "");
                 m.Parts.Add(mp);
             }
-            m.Parts.Sort(delegate (MPart a, MPart b) { return a.I.CompareTo(b.I); });
+            m.Parts.Sort(delegate (MPart a, MPart b) { return a.Index.CompareTo(b.Index); });
             Dictionary<string, object> l = JsonMini.AsObj(o.ContainsKey("launcher") ? o["launcher"] : null);
             m.HasLauncher = l != null;
             m.LauncherPath = JsonMini.Str(l, "path", "");
@@ -66,16 +66,16 @@ namespace IxdeVio
     // manifest 的一個檔案：路徑、大小、md5、所在 part（沒有時為 -1）
     public sealed class MFile
     {
-        public string P = "";
-        public long S;
-        public string H = "";
-        public int B = -1;
+        public string Path = "";
+        public long Size;
+        public string Md5 = "";
+        public int Part = -1;
     }
 
     // 壓縮包 part；Md5 空白時 Engine 改讀 parts.json
     public sealed class MPart
     {
-        public int I;
+        public int Index;
         public string Name = "";
         public long Size = -1;
         public string Md5 = "";

@@ -51,8 +51,8 @@ namespace IxdeVio.Tests
                 "\"parts\":[{\"i\":1,\"name\":\"part1.zip\",\"size\":9},{\"i\":0,\"name\":\"part0.zip\",\"size\":8,\"md5\":\"m\"}]}");
             Assert.Equal("1.2", m.Version);
             Assert.Equal(15, m.TotalSize);
-            Assert.Equal(-1, m.Files[0].B);
-            Assert.Equal(1, m.Files[1].B);
+            Assert.Equal(-1, m.Files[0].Part);
+            Assert.Equal(1, m.Files[1].Part);
             Assert.Empty(m.Dirs);
             Assert.Empty(m.Delete);
             Assert.False(m.HasLauncher);
