@@ -43,7 +43,7 @@ namespace IxdeVio
             return full;
         }
 
-        public static string Lp(string path)
+        public static string LongPath(string path)
         {
             // \\?\ prefix for absolute paths over 240 chars
             string full = Path.GetFullPath(path);
@@ -54,7 +54,7 @@ namespace IxdeVio
         public static string Md5File(string path)
         {
             using (MD5 md5 = MD5.Create())
-            using (FileStream fs = new FileStream(Lp(path), FileMode.Open, FileAccess.Read, FileShare.Read))
+            using (FileStream fs = new FileStream(LongPath(path), FileMode.Open, FileAccess.Read, FileShare.Read))
             {
                 byte[] buf = new byte[Chunk];
                 int n;
@@ -118,18 +118,18 @@ namespace IxdeVio
 
         public long Fetch(string url, string tmp, long size, string md5, bool resume, Action<long, long> itemProg)
         {
-            Directory.CreateDirectory(Lp(Path.GetDirectoryName(tmp)));
+            Directory.CreateDirectory(LongPath(Path.GetDirectoryName(tmp)));
             long have = 0;
-            if (File.Exists(Lp(tmp)))
+            if (File.Exists(LongPath(tmp)))
             {
-                if (resume) have = new FileInfo(Lp(tmp)).Length;
-                else File.Delete(Lp(tmp));
+                if (resume) have = new FileInfo(LongPath(tmp)).Length;
+                else File.Delete(LongPath(tmp));
             }
-            if (size >= 0 && have > size) { File.Delete(Lp(tmp)); have = 0; }
+            if (size >= 0 && have > size) { File.Delete(LongPath(tmp)); have = 0; }
             MD5 md5c = MD5.Create();
             if (have > 0)
             {
-                using (FileStream fs = new FileStream(Lp(tmp), FileMode.Open, FileAccess.Read, FileShare.Read))
+                using (FileStream fs = new FileStream(LongPath(tmp), FileMode.Open, FileAccess.Read, FileShare.Read))
                 {
                     byte[] b = new byte[Chunk]; int n;
                     while ((n = fs.Read(b, 0, b.Length)) > 0) md5c.TransformBlock(b, 0, n, null, 0);
@@ -154,7 +154,7 @@ namespace IxdeVio
                     else if (have + wire > 0 && resp.StatusCode == HttpStatusCode.PartialContent) mode = FileMode.Append;
                     else mode = FileMode.Create;
                     src = resp.GetResponseStream();
-                    fs = new FileStream(Lp(tmp), mode, FileAccess.Write, FileShare.None);
+                    fs = new FileStream(LongPath(tmp), mode, FileAccess.Write, FileShare.None);
                     byte[] buf = new byte[Chunk]; int n;
                     while ((n = src.Read(buf, 0, buf.Length)) > 0)
                     {
@@ -172,7 +172,7 @@ namespace IxdeVio
                     bool rangeBad = (er != null && er.StatusCode == HttpStatusCode.RequestedRangeNotSatisfiable && have + wire > 0);
                     if (rangeBad)
                     {
-                        if (File.Exists(Lp(tmp))) File.Delete(Lp(tmp));
+                        if (File.Exists(LongPath(tmp))) File.Delete(LongPath(tmp));
                         have = 0; wire = 0; md5c = MD5.Create();
                         if (attempt > Retries) throw new FetchException(url + ": 416 after retries");
                         continue;
@@ -192,14 +192,14 @@ namespace IxdeVio
                     if (resp != null) { try { resp.Close(); } catch { } }
                 }
             }
-            long total = new FileInfo(Lp(tmp)).Length;
+            long total = new FileInfo(LongPath(tmp)).Length;
             if (size >= 0 && total != size)
                 throw new FetchException(url + ": size " + total + " != expected " + size);
             md5c.TransformFinalBlock(new byte[0], 0, 0);
             string got = Hex(md5c.Hash);
             if (md5 != null && md5.Length > 0 && got != md5)
             {
-                File.Delete(Lp(tmp));
+                File.Delete(LongPath(tmp));
                 throw new FetchException(url + ": md5 " + got + " != expected " + md5 + " (deleted partial)");
             }
             return wire;
@@ -207,13 +207,13 @@ namespace IxdeVio
 
         private static void AtomicPut(string tmp, string dest)
         {
-            Directory.CreateDirectory(Lp(Path.GetDirectoryName(dest)));
-            if (File.Exists(Lp(dest)))
+            Directory.CreateDirectory(LongPath(Path.GetDirectoryName(dest)));
+            if (File.Exists(LongPath(dest)))
             {
-                try { File.Replace(Lp(tmp), Lp(dest), null, true); return; }
-                catch { File.Delete(Lp(dest)); }
+                try { File.Replace(LongPath(tmp), LongPath(dest), null, true); return; }
+                catch { File.Delete(LongPath(dest)); }
             }
-            File.Move(Lp(tmp), Lp(dest));
+            File.Move(LongPath(tmp), LongPath(dest));
         }
 
         // ---- per-file state ---------------------------------------------------
@@ -223,7 +223,7 @@ namespace IxdeVio
             size = -1; md5 = null;
             string p;
             FileInfo fi;
-            try { p = Under(Target, f.Path); fi = new FileInfo(Lp(p)); if (!fi.Exists) return "missing"; }
+            try { p = Under(Target, f.Path); fi = new FileInfo(LongPath(p)); if (!fi.Exists) return "missing"; }
             catch { return "unreadable"; }
             size = fi.Length;
             if (size != f.Size) return "wrongsize";
@@ -242,13 +242,13 @@ namespace IxdeVio
             Manifest man = LoadManifest();
             res.Version = man.Version; res.FileCount = man.Files.Count;
 
-            Directory.CreateDirectory(Lp(Target));
-            Directory.CreateDirectory(Lp(Partial));
+            Directory.CreateDirectory(LongPath(Target));
+            Directory.CreateDirectory(LongPath(Partial));
             int dirsMade = 0;
             foreach (string d in man.Dirs)
             {
                 string dp = Under(Target, d);
-                if (!Directory.Exists(Lp(dp))) { Directory.CreateDirectory(Lp(dp)); dirsMade++; }
+                if (!Directory.Exists(LongPath(dp))) { Directory.CreateDirectory(LongPath(dp)); dirsMade++; }
             }
             Log.Say("建立目錄 " + dirsMade + " 個 (dirs[] 共 " + man.Dirs.Count + " 個)");
 
@@ -298,7 +298,7 @@ namespace IxdeVio
                 {
                     string outPart = Under(Partial, part.Name);
                     string tmp = outPart + ".dl.tmp";
-                    long rb = Resume && File.Exists(Lp(tmp)) ? new FileInfo(Lp(tmp)).Length : 0;
+                    long rb = Resume && File.Exists(LongPath(tmp)) ? new FileInfo(LongPath(tmp)).Length : 0;
                     DateTime t1 = DateTime.UtcNow;
                     long bd = baseDone;
                     long wire = Fetch(UrlFor(Cfg.BaseUrl, part.Name), tmp, part.Size, part.Md5, Resume,
@@ -306,10 +306,10 @@ namespace IxdeVio
                     baseDone += Math.Max(part.Size, 0);
                     AtomicPut(tmp, outPart);
                     res.Wire += wire; if (rb > 0) res.Resumed += rb;
-                    Log.Say(part.Name + " 完成 (" + new FileInfo(Lp(outPart)).Length + " bytes, md5 ok, 續傳 " + rb +
+                    Log.Say(part.Name + " 完成 (" + new FileInfo(LongPath(outPart)).Length + " bytes, md5 ok, 續傳 " + rb +
                             " bytes) 耗時 " + (DateTime.UtcNow - t1).TotalSeconds.ToString("0.0", System.Globalization.CultureInfo.InvariantCulture) + "s");
                     WritePartState(part, true);
-                    using (System.IO.Compression.ZipArchive za = System.IO.Compression.ZipFile.OpenRead(Lp(outPart)))
+                    using (System.IO.Compression.ZipArchive za = System.IO.Compression.ZipFile.OpenRead(LongPath(outPart)))
                     {
                         foreach (System.IO.Compression.ZipArchiveEntry e in za.Entries)
                         {
@@ -321,22 +321,22 @@ namespace IxdeVio
                             if (mf.Part != -1 && mf.Part != part.Index) res.Errors.Add(name + ": manifest 說 part " + mf.Part + " 但在 " + part.Name);
                             string dest = Under(Target, name);
                             string stage = Under(Partial, name) + ".ex.tmp";
-                            Directory.CreateDirectory(Lp(Path.GetDirectoryName(stage)));
+                            Directory.CreateDirectory(LongPath(Path.GetDirectoryName(stage)));
                             using (MD5 md5c = MD5.Create())
                             using (Stream src = e.Open())
-                            using (FileStream fs = new FileStream(Lp(stage), FileMode.Create, FileAccess.Write, FileShare.None))
+                            using (FileStream fs = new FileStream(LongPath(stage), FileMode.Create, FileAccess.Write, FileShare.None))
                             {
                                 byte[] buf = new byte[Chunk]; int n; long total = 0;
                                 while ((n = src.Read(buf, 0, buf.Length)) > 0) { fs.Write(buf, 0, n); md5c.TransformBlock(buf, 0, n, null, 0); total += n; }
                                 md5c.TransformFinalBlock(buf, 0, 0);
-                                if (total != mf.Size) { res.Errors.Add(name + ": 解出 " + total + " bytes, manifest 說 " + mf.Size); fs.Close(); File.Delete(Lp(stage)); continue; }
-                                if (Hex(md5c.Hash) != mf.Md5) { res.Errors.Add(name + ": 解出 md5 " + Hex(md5c.Hash) + " != manifest " + mf.Md5); fs.Close(); File.Delete(Lp(stage)); continue; }
+                                if (total != mf.Size) { res.Errors.Add(name + ": 解出 " + total + " bytes, manifest 說 " + mf.Size); fs.Close(); File.Delete(LongPath(stage)); continue; }
+                                if (Hex(md5c.Hash) != mf.Md5) { res.Errors.Add(name + ": 解出 md5 " + Hex(md5c.Hash) + " != manifest " + mf.Md5); fs.Close(); File.Delete(LongPath(stage)); continue; }
                             }
                             AtomicPut(stage, dest);
                             res.Extracted++;
                         }
                     }
-                    File.Delete(Lp(outPart)); // full paths live under target now; parts were staging
+                    File.Delete(LongPath(outPart)); // full paths live under target now; parts were staging
                 }
                 res.Downloaded = res.Extracted;
             }
@@ -355,7 +355,7 @@ namespace IxdeVio
                     {
                         string tmp = Under(Partial, f.Path) + ".dl.tmp";
                         string dest = Under(Target, f.Path);
-                        long rb = Resume && File.Exists(Lp(tmp)) ? new FileInfo(Lp(tmp)).Length : 0;
+                        long rb = Resume && File.Exists(LongPath(tmp)) ? new FileInfo(LongPath(tmp)).Length : 0;
                         long wire = Fetch(UrlFor(Cfg.BaseUrl, f.Path), tmp, f.Size, f.Md5, Resume,
                             delegate (long got, long tot) { Report(bd + got, totalBytes, "下載 " + f.Path); });
                         AtomicPut(tmp, dest);
@@ -377,7 +377,7 @@ namespace IxdeVio
                 try
                 {
                     string p = Under(Target, rel);
-                    if (File.Exists(Lp(p))) { File.Delete(Lp(p)); del++; res.Deleted.Add(rel); }
+                    if (File.Exists(LongPath(p))) { File.Delete(LongPath(p)); del++; res.Deleted.Add(rel); }
                     else delGone++;
                 }
                 catch (Exception e) { Log.Say("WARN 無法刪除 " + rel + " (" + e.Message + ")"); }
@@ -401,8 +401,8 @@ namespace IxdeVio
             DateTime t0 = DateTime.UtcNow;
             Manifest man = LoadManifest();
             res.Version = man.Version; res.FileCount = man.Files.Count;
-            if (!Directory.Exists(Lp(Target))) throw new FetchException("安裝目錄不存在: " + Target);
-            Directory.CreateDirectory(Lp(Partial));
+            if (!Directory.Exists(LongPath(Target))) throw new FetchException("安裝目錄不存在: " + Target);
+            Directory.CreateDirectory(LongPath(Partial));
 
             Log.Say("修復: 第一遍驗證所有檔案");
             VerifyResult v1 = Verify(man);
@@ -424,7 +424,7 @@ namespace IxdeVio
                 {
                     string tmp = Under(Partial, f.Path) + ".dl.tmp";
                     string dest = Under(Target, f.Path);
-                    if (File.Exists(Lp(tmp))) File.Delete(Lp(tmp)); // stale partial from the bad copy
+                    if (File.Exists(LongPath(tmp))) File.Delete(LongPath(tmp)); // stale partial from the bad copy
                     long wire = Fetch(UrlFor(Cfg.BaseUrl, f.Path), tmp, f.Size, f.Md5, false,
                         delegate (long got, long tot) { Report(bd + got, totalBytes, "修復 " + f.Path); });
                     AtomicPut(tmp, dest);
@@ -488,7 +488,7 @@ namespace IxdeVio
             {
                 string sp = Path.Combine(Partial, "state.json");
                 Dictionary<string, object> cur = null;
-                if (File.Exists(Lp(sp))) cur = JsonMini.AsObj(JsonMini.Parse(File.ReadAllText(Lp(sp), Encoding.UTF8)));
+                if (File.Exists(LongPath(sp))) cur = JsonMini.AsObj(JsonMini.Parse(File.ReadAllText(LongPath(sp), Encoding.UTF8)));
                 if (cur == null) cur = new Dictionary<string, object>();
                 Dictionary<string, object> parts = JsonMini.AsObj(cur.ContainsKey("parts") ? cur["parts"] : null);
                 if (parts == null) parts = new Dictionary<string, object>();
@@ -497,7 +497,7 @@ namespace IxdeVio
                 parts[part.Name] = e;
                 cur["parts"] = parts; cur["baseUrl"] = Cfg.BaseUrl;
                 cur["updatedAt"] = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ", System.Globalization.CultureInfo.InvariantCulture);
-                File.WriteAllText(Lp(sp), JsonMini.Write(cur), new UTF8Encoding(false));
+                File.WriteAllText(LongPath(sp), JsonMini.Write(cur), new UTF8Encoding(false));
             }
             catch (Exception e) { Log.Say("WARN 無法寫入 state.json: " + e.Message); }
         }
@@ -509,7 +509,7 @@ namespace IxdeVio
                 Dictionary<string, object> o = new Dictionary<string, object>();
                 o["version"] = man.Version; o["baseUrl"] = Cfg.BaseUrl; o["fileCount"] = man.Files.Count;
                 o["installedAt"] = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ", System.Globalization.CultureInfo.InvariantCulture);
-                File.WriteAllText(Lp(Path.Combine(Partial, "installed.json")), JsonMini.Write(o), new UTF8Encoding(false));
+                File.WriteAllText(LongPath(Path.Combine(Partial, "installed.json")), JsonMini.Write(o), new UTF8Encoding(false));
             }
             catch (Exception e) { Log.Say("WARN 無法寫入 installed.json: " + e.Message); }
         }
@@ -519,8 +519,8 @@ namespace IxdeVio
             try
             {
                 string p = Path.Combine(Partial, "installed.json");
-                if (!File.Exists(Lp(p))) return "";
-                Dictionary<string, object> o = JsonMini.AsObj(JsonMini.Parse(File.ReadAllText(Lp(p), Encoding.UTF8)));
+                if (!File.Exists(LongPath(p))) return "";
+                Dictionary<string, object> o = JsonMini.AsObj(JsonMini.Parse(File.ReadAllText(LongPath(p), Encoding.UTF8)));
                 return JsonMini.Str(o, "version", "");
             }
             catch { return ""; }
