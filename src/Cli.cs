@@ -44,7 +44,7 @@ namespace IxdeVio
             Engine engine = new Engine(cfg, lg);
             engine.Resume = optResume; engine.Retries = optRetries;
 
-            // --- 解析度工具：不碰網路、不碰任何檔案，只回答「這台機器在什麼解析度」---
+            // --- 解析度工具：不碰網路，只讀寫視窗大小（system.ini、launcher.json）---
             if (verb == "sizes")
             {
                 Size wa = WinSize.WorkArea();

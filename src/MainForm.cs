@@ -38,7 +38,7 @@ namespace IxdeVio
         private Label annTitle;
         private RichTextBox annBody;
         private string cfgPath = "";
-        // 目前視窗可用解析度 ["w","h"]，依顯示器工作區過濾而來，與下拉項目順序一致
+        // 目前視窗可用解析度 ["label","w","h"]，依顯示器工作區過濾而來，與下拉項目順序一致
         private System.Collections.Generic.List<string[]> shownSizes = new System.Collections.Generic.List<string[]>();
 
         // 色票（亮色系，文字用深色）
